@@ -27,9 +27,9 @@ public interface IAuthProvider
     Task LogoutAsync();
 
     /// <summary>
-    /// Returns whether the user is currently authenticated and a status message.
+    /// Returns whether the user is currently authenticated, and as which address.
     /// </summary>
-    Task<(bool Authenticated, string Message)> GetStatusAsync();
+    Task<(bool IsAuthenticated, string? Email)> GetStatusAsync();
 
     /// <summary>
     /// Creates a mail service client authenticated with this provider.

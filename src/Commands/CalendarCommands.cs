@@ -265,9 +265,9 @@ public static class CalendarCommands
                 var end = DateTimeHelpers.ParseDate(endStr);
                 var created = await svc.CreateEventAsync(title, start, end, location, desc, attendees, calendarId, reminders);
 
-                // Plain mode prints only a one-line confirmation with the link. Other modes
+                // Text mode prints only a one-line confirmation with the link. Other modes
                 // serialize the full created event.
-                if (mode == OutputMode.Plain)
+                if (mode == OutputMode.Text)
                 {
                     OutputFormatter.WriteConfirmation($"Event created: {created.HtmlLink}", mode);
                 }
@@ -329,7 +329,7 @@ public static class CalendarCommands
                 var end = endStr != null ? DateTimeHelpers.ParseDate(endStr) : (DateTime?)null;
                 var updated = await svc.UpdateEventAsync(id, title, start, end, location, desc, calendarId, reminders);
 
-                if (mode == OutputMode.Plain)
+                if (mode == OutputMode.Text)
                 {
                     OutputFormatter.WriteConfirmation($"Event updated: {updated.HtmlLink}", mode);
                 }
@@ -396,7 +396,7 @@ public static class CalendarCommands
                 // describes.
                 var created = await svc.QuickAddAsync(text, calendarId);
 
-                if (mode == OutputMode.Plain)
+                if (mode == OutputMode.Text)
                 {
                     // Includes Summary so the user can see how the free text was interpreted.
                     OutputFormatter.WriteConfirmation($"Event created: {created.Summary} - {created.HtmlLink}", mode);

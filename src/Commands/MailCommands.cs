@@ -1,4 +1,5 @@
 using System.CommandLine;
+using System.CommandLine.Invocation;
 using CourierCli.Abstractions;
 using CourierCli.Helpers;
 using CourierCli.Models;

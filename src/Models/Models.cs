@@ -28,8 +28,8 @@ public record EmailDetail(
     string Subject,
     DateTimeOffset Date,
     string Snippet,
-    string TextBody,
-    string HtmlBody,
+    string? TextBody,
+    string? HtmlBody,
     bool HasAttachments,
     List<AttachmentInfo> Attachments,
     List<string> LabelIds);

@@ -60,7 +60,7 @@ public class GoogleAuthProvider : IAuthProvider
         _credential = null;
     }
 
-    public async Task<(bool IsAuthenticated, string? UserEmail)> GetStatusAsync()
+    public async Task<(bool IsAuthenticated, string? Email)> GetStatusAsync()
     {
         // Without a token folder there is nothing cached, so this returns before the broker could
         // prompt for sign-in.

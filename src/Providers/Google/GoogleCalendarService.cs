@@ -21,7 +21,7 @@ public class GoogleCalendarService : ICalendarService
             Id: c.Id,
             Summary: c.Summary ?? "",
             Description: c.Description,
-            IsPrimary: c.Primary ?? false
+            Primary: c.Primary ?? false
         )).ToList();
     }
 
@@ -152,7 +152,7 @@ public class GoogleCalendarService : ICalendarService
             Description: evt.Description,
             Start: start,
             End: end,
-            IsAllDay: isAllDay,
+            AllDay: isAllDay,
             StartDate: isAllDay ? evt.Start?.Date : null,
             EndDate: isAllDay ? evt.End?.Date : null,
             Status: evt.Status ?? "confirmed",

@@ -89,7 +89,7 @@ public class MicrosoftCalendarService : ICalendarService
         };
 
         if (location is not null)
-            evt.Location = new Microsoft.Graph.Models.Location { DisplayName = location };
+            evt.Location = new global::Microsoft.Graph.Models.Location { DisplayName = location };
 
         if (attendees is not null)
             evt.Attendees = attendees.Select(a => new Attendee
@@ -124,7 +124,7 @@ public class MicrosoftCalendarService : ICalendarService
 
         if (summary is not null) evt.Subject = summary;
         if (description is not null) evt.Body = new ItemBody { ContentType = BodyType.Text, Content = description };
-        if (location is not null) evt.Location = new Microsoft.Graph.Models.Location { DisplayName = location };
+        if (location is not null) evt.Location = new global::Microsoft.Graph.Models.Location { DisplayName = location };
         // On update only the fields that were set are sent, so PATCH leaves all other properties
         // as they are.
         ApplyReminder(evt, reminderMinutes);
@@ -179,11 +179,11 @@ public class MicrosoftCalendarService : ICalendarService
             Summary: evt.Subject ?? "(no title)",
             Location: evt.Location?.DisplayName,
             Description: evt.Body?.Content ?? evt.BodyPreview,
-            StartTime: startTime,
-            EndTime: endTime,
-            IsAllDay: isAllDay,
-            AllDayStart: allDayStart,
-            AllDayEnd: allDayEnd,
+            Start: startTime,
+            End: endTime,
+            AllDay: isAllDay,
+            StartDate: allDayStart,
+            EndDate: allDayEnd,
             Status: MapStatus(evt.ShowAs),
             HtmlLink: evt.WebLink,
             Attendees: evt.Attendees?.Select(a => a.EmailAddress?.Address).Where(e => e is not null).Cast<string>().ToList() ?? []);

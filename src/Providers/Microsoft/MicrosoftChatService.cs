@@ -39,7 +39,7 @@ public class MicrosoftChatService : IChatService
             ChatType: c.ChatType?.ToString() ?? "unknown",
             Topic: c.Topic ?? "(no topic)",
             LastMessagePreview: c.LastMessagePreview?.Body?.Content,
-            LastUpdatedDateTime: c.LastUpdatedDateTime,
+            LastUpdated: c.LastUpdatedDateTime,
             Members: c.Members?.OfType<AadUserConversationMember>()
                 .Select(m => m.DisplayName ?? m.Id ?? "")
                 .Where(n => !string.IsNullOrEmpty(n))
@@ -148,7 +148,7 @@ public class MicrosoftChatService : IChatService
                     Id: $"{team.Id}/{channel.Id}",
                     DisplayName: channel.DisplayName ?? "(unnamed)",
                     Description: channel.Description,
-                    TeamName: team.DisplayName,
+                    GroupName: team.DisplayName,
                     MembershipType: channel.MembershipType?.ToString()
                 ));
             }
@@ -227,8 +227,8 @@ public class MicrosoftChatService : IChatService
         return new ChatMessageSummary(
             Id: msg.Id ?? "",
             From: from,
-            Content: content,
-            CreatedDateTime: msg.CreatedDateTime
+            Body: content,
+            Created: msg.CreatedDateTime
         );
     }
 }

@@ -9,6 +9,7 @@ using Microsoft.Graph.Me.Messages.Item;
 using Microsoft.Graph.Me.Messages.Item.Attachments;
 using Microsoft.Graph.Models;
 using Microsoft.Kiota.Abstractions;
+using AttachmentInfo = CourierCli.Models.AttachmentInfo;
 
 namespace CourierCli.Providers.Microsoft;
 
