@@ -12,7 +12,7 @@ public static class AccountManager
     /// one token cache folder per alias below tokens.
     /// </summary>
     private static readonly string ConfigDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "courier");
 
     private static readonly string ManifestPath = Path.Combine(ConfigDir, "accounts.json");

@@ -8,7 +8,7 @@ public record OAuthClientCredentials(string ClientId, string ClientSecret)
     private const string DefaultClientSecret = "YOUR_GOOGLE_CLIENT_SECRET";
 
     private static readonly string ConfigDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "courier");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "courier");
     private static readonly string ConfigFile = Path.Combine(ConfigDir, "credentials.json");
 
     /// <summary>

@@ -8,7 +8,7 @@ public record MicrosoftOAuthCredentials(string ClientId, string TenantId)
     private const string DefaultTenantId = "common";
 
     private static readonly string ConfigDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "courier");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "courier");
     private static readonly string ConfigFile = Path.Combine(ConfigDir, "ms-credentials.json");
 
     /// <summary>
