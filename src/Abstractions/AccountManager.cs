@@ -44,8 +44,11 @@ public static class AccountManager
         var json = File.ReadAllText(ManifestPath);
         // A file holding the JSON literal null deserializes to null, so it is treated like a
         // missing manifest.
-        return JsonSerializer.Deserialize<AccountManifest>(json, JsonOptions)
-               ?? new AccountManifest();
+        var manifest = JsonSerializer.Deserialize<AccountManifest>(json, JsonOptions)
+                       ?? new AccountManifest();
+        // The serializer fills a dictionary of its own, which compares case-sensitively.
+        manifest.Accounts = new Dictionary<string, AccountEntry>(manifest.Accounts, StringComparer.OrdinalIgnoreCase);
+        return manifest;
     }
 
     /// <summary>
@@ -64,7 +67,10 @@ public static class AccountManager
     public static IAuthProvider CreateProvider(string providerType, string alias)
     {
         // The alias is used directly as a folder name, so each account's tokens stay apart only
-        // while aliases are distinct.
+        // while aliases are distinct. A configured account's folder is named as the manifest
+        // spells its alias, in whatever case the alias is given.
+        alias = LoadManifest().Accounts.Keys.FirstOrDefault(
+            k => string.Equals(k, alias, StringComparison.OrdinalIgnoreCase)) ?? alias;
         var tokenCacheDir = Path.Combine(TokensDir, alias);
 
         // Provider names match regardless of case, so "Google" and "google" in the manifest both
@@ -273,8 +279,7 @@ public static class AccountManager
     {
         var manifest = LoadManifest();
 
-        // Alias lookup uses the dictionary's own comparer, while the default check below ignores
-        // case.
+        // Alias lookup and the default check below both ignore case.
         if (!manifest.Accounts.Remove(alias))
             throw new InvalidOperationException($"Account '{alias}' not found.");
 
