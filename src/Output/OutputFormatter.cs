@@ -50,7 +50,7 @@ public static class OutputFormatter
 				Console.Out.WriteLine(JsonSerializer.Serialize(item, JsonOptions));
 				break;
 			case OutputMode.Jsonl:
-				Console.Out.WriteLine(JsonSerializer.Serialize(item, JsonOptions));
+				Console.Out.WriteLine(JsonSerializer.Serialize(item, JsonlOptions));
 				break;
 		}
 	}
@@ -97,11 +97,11 @@ public static class OutputFormatter
 
 	public static void WriteConfirmation(string message, OutputMode mode)
 	{
-		// Both json and jsonl emit the same indented {"status": ...} object.
+		// Json emits an indented {"status": ...} object, jsonl the same object on one line.
 		if (mode == OutputMode.Text)
 			Console.Out.WriteLine(message);
 		else
-			Console.Out.WriteLine(JsonSerializer.Serialize(new { status = message }, JsonOptions));
+			Console.Out.WriteLine(JsonSerializer.Serialize(new { status = message }, mode == OutputMode.Jsonl ? JsonlOptions : JsonOptions));
 	}
 
 	// Grouped text: section header + per-account item list.
