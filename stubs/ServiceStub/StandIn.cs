@@ -20,11 +20,15 @@ public sealed class StandIn : IAsyncDisposable
     private readonly TcpListener _proxy;
     private readonly CancellationTokenSource _stop = new();
 
-    private StandIn(WebApplication app, TcpListener proxy)
+    private StandIn(WebApplication app, TcpListener proxy, Store store)
     {
         _app = app;
         _proxy = proxy;
+        Store = store;
     }
+
+    /// <summary>What the stand-in holds now; lock it while reading.</summary>
+    public Store Store { get; }
 
     public int ProxyPort => ((IPEndPoint)_proxy.LocalEndpoint).Port;
 
@@ -70,7 +74,7 @@ public sealed class StandIn : IAsyncDisposable
 
         var proxy = new TcpListener(IPAddress.Loopback, proxyPort);
         proxy.Start();
-        var standIn = new StandIn(app, proxy);
+        var standIn = new StandIn(app, proxy, store);
         _ = standIn.AcceptAsync(httpsPort);
         return standIn;
     }
