@@ -80,7 +80,10 @@ public static class Courier
             throw new InvalidOperationException($"Sign-in failed: {run.Err}");
     }
 
-    private static async Task<Run> MainAsync(string input, string[] args)
+    private static Task<Run> MainAsync(string input, string[] args) => CaptureAsync(input, () => Program.Main(args));
+
+    /// <summary>Runs the body with the given standard input, and returns what it printed.</summary>
+    public static async Task<Run> CaptureAsync(string input, Func<Task<int>> body)
     {
         var (stdout, stderr, stdin) = (Console.Out, Console.Error, Console.In);
         var (output, error) = (new StringWriter(), new StringWriter());
@@ -89,7 +92,7 @@ public static class Courier
         Console.SetIn(new StringReader(input));
         try
         {
-            var code = await Program.Main(args);
+            var code = await body();
             return new Run(code, output.ToString(), error.ToString());
         }
         finally
