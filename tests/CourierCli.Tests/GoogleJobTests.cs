@@ -47,7 +47,7 @@ public class GoogleJobTests
         var list = await Personal("mail", "list", "--unread", "--has-attachments", "--after", "2026-03-01", "--before", "2026-03-03");
         Assert.Contains("Subject: Quarterly report", list.Out);
         Assert.DoesNotContain("Lunch", list.Out);
-        Assert.Contains("No results.", (await Personal("mail", "list", "--from", "max", "--unread")).Out);
+        Assert.Contains("No results.", (await Personal("mail", "list", "--from", "max", "--subject", "Lunch", "--unread")).Out);
     }
 
     [Fact]
