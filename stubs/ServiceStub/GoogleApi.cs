@@ -164,8 +164,9 @@ public static class GoogleApi
 
         message["snippet"] = Snippet(mail.Text);
         message["internalDate"] = mail.Date.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
-        var payload = Part(mail, mail.Mime.Body, format == "full");
-        payload["headers"] = Array(mail.Mime.Headers.Concat(mail.Mime.Body.Headers)
+        var body = mail.Mime.Body!;
+        var payload = Part(mail, body, format == "full");
+        payload["headers"] = Array(mail.Mime.Headers.Concat(body.Headers)
             .Select(h => new JsonObject { ["name"] = h.Field, ["value"] = h.Value }));
         message["payload"] = payload;
         return message;
@@ -213,7 +214,7 @@ public static class GoogleApi
     public static byte[] Decode(MimePart part)
     {
         using var stream = new MemoryStream();
-        part.Content.DecodeTo(stream);
+        part.Content?.DecodeTo(stream);
         return stream.ToArray();
     }
 

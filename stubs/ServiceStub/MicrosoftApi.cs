@@ -163,7 +163,7 @@ public static class MicrosoftApi
             reply.Subject = "RE: " + original.Mime.Subject;
             reply.InReplyTo = original.Mime.MessageId;
             reply.References.AddRange(original.Mime.References);
-            reply.References.Add(original.Mime.MessageId);
+            reply.References.Add(original.Mime.MessageId!);
             reply.Body = new TextPart("plain") { Text = Str(body["comment"]) ?? "" };
             store.Deliver(u, reply, original.ThreadId);
             return Results.Accepted();
