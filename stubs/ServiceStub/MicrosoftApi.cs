@@ -133,8 +133,7 @@ public static class MicrosoftApi
 
         graph.MapPost("/me/messages", async Task<IResult> (HttpContext c) => WithBody(c, await BodyAsync(c), (u, body) =>
         {
-            var draft = new Mail { ThreadId = "", Mime = BuildMime(store, u, body), Labels = ["DRAFT"], DraftId = "r" + Store.NewId() };
-            draft.ThreadId = draft.Id;
+            var draft = new Mail { Mime = BuildMime(store, u, body), Labels = ["DRAFT"], DraftId = "r" + Store.NewId() };
             u.Mail.Add(draft);
             return Json(MessageJson(draft, u), 201);
         }));

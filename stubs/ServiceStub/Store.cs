@@ -28,8 +28,11 @@ public class User
 /// </summary>
 public class Mail
 {
+    public Mail() => ThreadId = Id;
+
     public string Id { get; } = Store.NewId();
-    public required string ThreadId { get; set; }
+    /// <summary>A message starts a thread of its own unless it is put in another.</summary>
+    public string ThreadId { get; set; }
     public required MimeMessage Mime { get; set; }
     public required HashSet<string> Labels { get; init; }
     public DateTimeOffset Date { get; set; } = DateTimeOffset.UtcNow;
@@ -128,7 +131,7 @@ public class Store
         var now = DateTimeOffset.UtcNow;
         mime.Date = now;
 
-        var sent = draft ?? new Mail { ThreadId = "", Mime = mime, Labels = [] };
+        var sent = draft ?? new Mail { Mime = mime, Labels = [] };
         sent.Mime = mime;
         sent.ThreadId = threadId ?? sent.Id;
         sent.Date = now;
@@ -138,8 +141,7 @@ public class Store
         if (!sender.Mail.Contains(sent))
             sender.Mail.Add(sent);
 
-        foreach (var recipient in mime.To.Mailboxes.Concat(mime.Cc.Mailboxes).Concat(mime.Bcc.Mailboxes)
-                     .Select(a => FindUser(a.Address)).OfType<User>().Distinct())
+        foreach (var recipient in sent.Recipients.Select(a => FindUser(a.Address)).OfType<User>().Distinct())
         {
             using var stream = new MemoryStream();
             mime.WriteTo(stream);
@@ -148,8 +150,8 @@ public class Store
             copy.Headers.Remove(HeaderId.Bcc);
             // A reply joins the thread of the message it answers, where the recipient has it.
             var thread = recipient.Mail.FirstOrDefault(m => m.Mime.MessageId == mime.InReplyTo)?.ThreadId;
-            var mail = new Mail { ThreadId = "", Mime = copy, Labels = ["INBOX", "UNREAD"], Date = now };
-            mail.ThreadId = thread ?? mail.Id;
+            var mail = new Mail { Mime = copy, Labels = ["INBOX", "UNREAD"], Date = now };
+            mail.ThreadId = thread ?? mail.ThreadId;
             recipient.Mail.Add(mail);
         }
         return sent;
@@ -183,17 +185,14 @@ public class Store
                 labels.Add(string.Equals(m.From, user.Address, StringComparison.OrdinalIgnoreCase) ? "SENT" : "INBOX");
                 if (m.Unread)
                     labels.Add("UNREAD");
-                var mail = new Mail { ThreadId = "", Mime = store.BuildMime(m, m.From ?? user.Address, m.To ?? user.Address), Labels = labels };
-                mail.ThreadId = mail.Id;
+                var mail = new Mail { Mime = store.BuildMime(m, m.From ?? user.Address, m.To ?? user.Address), Labels = labels };
                 mail.Date = m.Date ?? DateTimeOffset.UtcNow;
                 mail.Mime.Date = mail.Date;
                 user.Mail.Add(mail);
             }
             foreach (var d in u.Drafts)
             {
-                var draft = new Mail { ThreadId = "", Mime = store.BuildMime(d, user.Address, d.To ?? ""), Labels = ["DRAFT"], DraftId = "r" + NewId() };
-                draft.ThreadId = draft.Id;
-                user.Mail.Add(draft);
+                user.Mail.Add(new Mail { Mime = store.BuildMime(d, user.Address, d.To ?? ""), Labels = ["DRAFT"], DraftId = "r" + NewId() });
             }
             foreach (var c in u.Calendars)
             {
