@@ -548,9 +548,9 @@ public static class MailCommands
                 // Path.GetFileName strips any directory part from the provider's filename, so a
                 // name such as "../x" or "a/b.txt" cannot write outside the output directory. An
                 // explicit --out-file is used as given and is not stripped. When the attachment id
-                // matches no entry in the message, att is null and the name falls back to
-                // "attachment".
-                var filename = outFile ?? Path.GetFileName(att?.Filename) ?? "attachment";
+                // matches no entry in the message, att is null, and the name falls back to
+                // "attachment"; so does a name that is empty or ends with a separator.
+                var filename = outFile ?? (Path.GetFileName(att?.Filename) is { Length: > 0 } name ? name : "attachment");
                 var data = await svc.GetAttachmentAsync(msgId, attId);
 
                 // Ensure directory exists

@@ -55,6 +55,8 @@ public class MicrosoftJobTests
         var file = Path.Combine(Root, "ms-downloads", "notes.md");
         Assert.Contains("(8 bytes)", (await Work("mail", "attachment", id, "att0", "--out-dir", Path.GetDirectoryName(file)!, "--out-file", "notes.md")).Out);
         Assert.Equal("# Design", File.ReadAllText(file));
+        // A name that ends with a separator leaves no file name, so the fallback one is used.
+        Assert.Contains("attachment (5 bytes)", (await Work("mail", "attachment", id, "att1", "--out-dir", Path.GetDirectoryName(file)!)).Out);
     }
 
     [Fact]
