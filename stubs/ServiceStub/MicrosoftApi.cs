@@ -127,6 +127,10 @@ public static class MicrosoftApi
             var search = c.Request.Query["$search"].ToString();
             if (!TryParseFilter(filter, out var filtered) || !GoogleApi.TryParseQuery(search, out var searched))
                 return Error(400, $"Invalid filter or search clause: {filter}{search}");
+            // As the service does, a sorted filter must name the sort's property first.
+            var orderBy = c.Request.Query["$orderby"].ToString().Split(' ')[0];
+            if (orderBy.Length > 0 && filter.Length > 0 && !filter.StartsWith(orderBy, StringComparison.OrdinalIgnoreCase))
+                return Error(400, "The restriction or sort order is too complex for this operation.");
             return Json(Page(u.Mail.Where(m => filtered(m) && searched(m))
                 .OrderByDescending(m => m.Date).Take(Top(c, 10)).Select(m => MessageJson(m, u))));
         }));

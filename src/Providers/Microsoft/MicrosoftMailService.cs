@@ -17,6 +17,10 @@ public class MicrosoftMailService : IMailService
 {
     private readonly GraphServiceClient _graph;
 
+    // Graph refuses a $filter with $orderby=receivedDateTime unless the filter names that property
+    // first, so filters lead with this clause, which every message meets.
+    private const string ReceivedAnyTime = "receivedDateTime ge 1900-01-01T00:00:00Z";
+
     public MicrosoftMailService(GraphServiceClient graph)
     {
         _graph = graph;
@@ -24,15 +28,15 @@ public class MicrosoftMailService : IMailService
 
     public async Task<List<EmailSummary>> ListMessagesAsync(string? query = null, int maxResults = 20)
     {
-        // The query string is passed to Graph as a raw OData $filter expression. A null or empty
-        // query means the plain newest-first listing.
+        // The query string is passed to Graph as a raw OData $filter expression, after
+        // ReceivedAnyTime. A null or empty query means the plain newest-first listing.
         Action<RequestConfiguration<MessagesRequestBuilder.MessagesRequestBuilderGetQueryParameters>> requestConfiguration = config =>
         {
             config.QueryParameters.Top = maxResults;
             config.QueryParameters.Orderby = ["receivedDateTime desc"];
             config.QueryParameters.Select = ["id", "from", "toRecipients", "subject", "receivedDateTime", "bodyPreview", "hasAttachments"];
             if (!string.IsNullOrEmpty(query))
-                config.QueryParameters.Filter = query;
+                config.QueryParameters.Filter = $"{ReceivedAnyTime} and {query}";
         };
 
         var result = await _graph.Me.Messages.GetAsync(requestConfiguration);
@@ -68,7 +72,7 @@ public class MicrosoftMailService : IMailService
         // When both filter and search are needed, use filter with client-side text matching
         if (filterParts.Count > 0 && searchParts.Count > 0)
         {
-            var filterStr = string.Join(" and ", filterParts);
+            var filterStr = string.Join(" and ", [ReceivedAnyTime, .. filterParts]);
             // Tripling the page size leaves room for the client-side text checks below to discard
             // messages and still fill the requested count. For example, MaxResults 20 fetches 60
             // newest matches. If more than two thirds are rejected, fewer than MaxResults come
