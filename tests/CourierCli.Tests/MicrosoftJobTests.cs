@@ -41,6 +41,20 @@ public class MicrosoftJobTests
         var searched = await Work("mail", "list", "--search", "figures");
         Assert.Contains("Budget", searched.Out);
         Assert.DoesNotContain("Design review", searched.Out);
+
+        // --after is local time: 14:30 in Berlin is 13:30 UTC, before the 14:00 UTC message.
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Contains("Design review", (await Work("mail", "list", "--after", "2026-03-02 14:30")).Out);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Fact]

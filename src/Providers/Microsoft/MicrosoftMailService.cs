@@ -52,9 +52,9 @@ public class MicrosoftMailService : IMailService
         var searchParts = new List<string>();
 
         if (filter.After.HasValue)
-            filterParts.Add($"receivedDateTime ge {filter.After.Value:yyyy-MM-ddTHH:mm:ssZ}");
+            filterParts.Add($"receivedDateTime ge {filter.After.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}");
         if (filter.Before.HasValue)
-            filterParts.Add($"receivedDateTime lt {filter.Before.Value:yyyy-MM-ddTHH:mm:ssZ}");
+            filterParts.Add($"receivedDateTime lt {filter.Before.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}");
         if (filter.IsUnread == true)
             filterParts.Add("isRead eq false");
         if (filter.HasAttachments == true)
