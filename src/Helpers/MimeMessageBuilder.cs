@@ -1,4 +1,5 @@
 using MimeKit;
+using MimeKit.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,7 +87,7 @@ public static class MimeMessageBuilder
         // The original References come first and the replied-to id last, keeping the thread chain
         // in order.
         if (!string.IsNullOrEmpty(originalReferences))
-            message.References.Add(originalReferences);
+            message.References.AddRange(MimeUtils.EnumerateReferences(originalReferences));
         message.References.Add(originalMessageId);
 
         message.Body = new TextPart("plain") { Text = body };
