@@ -232,7 +232,7 @@ public static class AccountManager
 
             foreach (var (alias, entry) in manifest.Accounts)
             {
-                // Any failure, including a cancelled token, only drops that account, so the result
+                // Any failure, unless the token is cancelled, only drops that account, so the result
                 // can be empty even when accounts exist.
                 try
                 {
@@ -240,7 +240,7 @@ public static class AccountManager
                     await provider.AuthenticateAsync(ct);
                     result.Add((alias, provider));
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                     // Skip unauthenticated accounts in unified inbox
                 }
