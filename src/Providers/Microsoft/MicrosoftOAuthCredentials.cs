@@ -31,7 +31,7 @@ public record MicrosoftOAuthCredentials(string ClientId, string TenantId)
             var json = File.ReadAllText(ConfigFile);
             // Malformed JSON throws here rather than falling through to the defaults; a root that
             // is not an object also throws on TryGetProperty.
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
             var fileId = root.TryGetProperty("client_id", out var idProp) ? idProp.GetString() : null;
             var fileTenant = root.TryGetProperty("tenant_id", out var tenantProp) ? tenantProp.GetString() : null;
