@@ -118,6 +118,6 @@ public static class MimeMessageBuilder
         // Commas and semicolons both split; blank entries are dropped, and one bad address throws
         // when the sequence is enumerated.
         return addresses.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(a => (InternetAddress)MailboxAddress.Parse(a));
+            .Select(a => MailboxAddress.Parse(a));
     }
 }

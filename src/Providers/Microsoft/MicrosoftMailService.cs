@@ -4,11 +4,9 @@ using Microsoft.Graph;
 using Microsoft.Graph.Me.Messages.Item.Move;
 using Microsoft.Graph.Me.Messages.Item.Reply;
 using Microsoft.Graph.Me.MailFolders;
-using Microsoft.Graph.Me.Messages;
 using Microsoft.Graph.Me.Messages.Item;
 using Microsoft.Graph.Me.Messages.Item.Attachments;
 using Microsoft.Graph.Models;
-using Microsoft.Kiota.Abstractions;
 using AttachmentInfo = CourierCli.Models.AttachmentInfo;
 
 namespace CourierCli.Providers.Microsoft;
@@ -30,16 +28,14 @@ public class MicrosoftMailService : IMailService
     {
         // The query string is passed to Graph as a raw OData $filter expression, after
         // ReceivedAnyTime. A null or empty query means the plain newest-first listing.
-        Action<RequestConfiguration<MessagesRequestBuilder.MessagesRequestBuilderGetQueryParameters>> requestConfiguration = config =>
+        var result = await _graph.Me.Messages.GetAsync(config =>
         {
             config.QueryParameters.Top = maxResults;
             config.QueryParameters.Orderby = ["receivedDateTime desc"];
             config.QueryParameters.Select = ["id", "from", "toRecipients", "subject", "receivedDateTime", "bodyPreview", "hasAttachments"];
             if (!string.IsNullOrEmpty(query))
                 config.QueryParameters.Filter = $"{ReceivedAnyTime} and {query}";
-        };
-
-        var result = await _graph.Me.Messages.GetAsync(requestConfiguration);
+        });
         if (result?.Value == null || result.Value.Count == 0)
             return [];
 
